@@ -6,6 +6,7 @@ using System.Threading;
 
 namespace EVTAREL.Updates;
 
+internal enum UpdateState { Disabled, Invalid, Inactive, Missing, Current, Available }
 internal sealed record UpdateResult(UpdateState State, string Installed, string Offered = "", string NotesFr = "", string NotesEn = "", bool CanRollback = false);
 
 internal static class EvtarelUpdateClient
