@@ -1086,6 +1086,7 @@ namespace MivaRel.UI
         private void SetActiveLanguage(string lang)
         {
             _lang = lang;
+            Lang.Set(lang);
             UpdateCenterButton.LanguageCode = lang;
             // This label exists only after the merge step in the constructor. The null check
             // covers the first call order.
@@ -1844,6 +1845,7 @@ namespace MivaRel.UI
                 OutputYtdTextBox.Text = _outputPath;
 
                 UpdateEmptyState();
+                RefreshTopOpenButtonVisibility();
                 RefreshReplaceButtonsState();
                 SetStatus($"Statut : {textures.Count} texture(s) détectée(s).");
             }
@@ -2440,6 +2442,26 @@ namespace MivaRel.UI
             {
                 using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
                 return Convert.ToString(key?.GetValue("MachineGuid")) ?? "";
+            }
+            catch
+            {
+                return "";
+            }
+        }
+
+        /// <summary>
+        /// The first instance's value of a WMI class property, trimmed. Like ReadMachineGuid, it
+        /// returns an empty string on any failure, so the value is skipped in the join.
+        /// </summary>
+        private static string ReadWmiValue(string className, string property)
+        {
+            try
+            {
+                using var searcher = new System.Management.ManagementObjectSearcher($"SELECT {property} FROM {className}");
+                using var results = searcher.Get();
+                foreach (var item in results)
+                    return Convert.ToString(item[property])?.Trim() ?? "";
+                return "";
             }
             catch
             {
