@@ -180,7 +180,7 @@ internal static class Installer
             }
             // Verification modes fail silently with exit code 2; interactive runs also show a
             // localized warning.
-            if(!isVerification)System.Windows.MessageBox.Show(T("Opération non terminée. La version active reste disponible via MelroVo.exe.","Operation not completed. The active version is still available through MelroVo.exe.")+"\n\n"+(error is OperationCanceledException?T("Téléchargement annulé ou délai dépassé.","Download cancelled or timed out."):error.Message)+"\n\n"+T("Si une fenêtre est encore ouverte, fermez-la avant de relancer.","If a window is still open, close it before restarting."),T("EVTAREL TEAM — Mise à jour","EVTAREL TEAM — Update"),System.Windows.MessageBoxButton.OK,System.Windows.MessageBoxImage.Warning);
+            if(!isVerification)System.Windows.MessageBox.Show(T("Opération non terminée. La version active reste disponible via EVTAREL_Start.exe.","Operation not completed. The active version is still available through EVTAREL_Start.exe.")+"\n\n"+(error is OperationCanceledException?T("Téléchargement annulé ou délai dépassé.","Download cancelled or timed out."):error.Message)+"\n\n"+T("Si une fenêtre est encore ouverte, fermez-la avant de relancer.","If a window is still open, close it before restarting."),T("EVTAREL TEAM — Mise à jour","EVTAREL TEAM — Update"),System.Windows.MessageBoxButton.OK,System.Windows.MessageBoxImage.Warning);
             return 2;
         }
     }
