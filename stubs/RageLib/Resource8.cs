@@ -42,8 +42,8 @@ namespace RageLib.Resources.RDR2
             if (compression != 0)
                 throw new NotSupportedException("Unknown resource compression type " + compression + ".");
 
-            int virtualSize = header.ResourceInfo.VirtualSize;
-            int physicalSize = header.ResourceInfo.PhysicalSize;
+            int virtualSize = BlockSize(header.ResourceInfo.VirtualFlags);
+            int physicalSize = BlockSize(header.ResourceInfo.PhysicalFlags);
 
             using var body = new MemoryStream();
             using (var inflater = new DeflateStream(input, CompressionMode.Decompress))
@@ -57,6 +57,9 @@ namespace RageLib.Resources.RDR2
             VirtualData = data.AsSpan(0, virtualSize).ToArray();
             PhysicalData = data.AsSpan(virtualSize, physicalSize).ToArray();
         }
+
+        /// <summary>The block size is the flags value without its low 4 flag bits.</summary>
+        private static int BlockSize(uint flags) => checked((int)(flags & ~0xFu));
 
         public void Save(string path)
         {

@@ -7,11 +7,6 @@ namespace RageLib.Resources.Common
         public uint VirtualFlags { get; set; }
 
         public uint PhysicalFlags { get; set; }
-
-        /// <summary>The block size is the flags value without its low 4 flag bits.</summary>
-        public int VirtualSize => checked((int)(VirtualFlags & ~0xFu));
-
-        public int PhysicalSize => checked((int)(PhysicalFlags & ~0xFu));
     }
 }
 
