@@ -50,10 +50,12 @@ public static class DdsWriter
                 height,
                 bytesPerBlock);
 
-        // Throws when outputPath has no directory part, because the null-forgiving value is then
-        // passed on.
-        Directory.CreateDirectory(
-            Path.GetDirectoryName(outputPath)!);
+        // A bare file name has no directory part to create.
+        string? directory =
+            Path.GetDirectoryName(outputPath);
+
+        if (!string.IsNullOrEmpty(directory))
+            Directory.CreateDirectory(directory);
 
         using FileStream fs =
             new FileStream(
