@@ -770,8 +770,10 @@ public static class YtdToolCore
                 if (physicalPointer < PhysicalBase)
                     continue;
 
-                // Checked conversion throws if a large pointer leaves an offset that does not fit
-                // in an int.
+                // A pointer past the physical block, such as fill bytes, is a false match.
+                if (physicalPointer - PhysicalBase >= (ulong)physicalData.Length)
+                    continue;
+
                 int physicalOffset =
                     checked((int)(
                         physicalPointer -
