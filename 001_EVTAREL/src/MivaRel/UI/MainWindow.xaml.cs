@@ -1207,14 +1207,6 @@ namespace MivaRel.UI
 
                 if (row.ReplaceStatus == "Remplacé" || row.ReplaceStatus == "Replaced")
                     row.ReplaceStatus = _lang == "fr" ? "Remplacé" : "Replaced";
-
-                // Each row with a chosen DDS is selected in turn while the rows are rewritten, so
-                // the last such row ends up as the selection.
-                TexturesGrid.SelectedItem = row;
-                TexturesGrid.Items.Refresh();
-                BuildGrid.Items.Refresh();
-                SetMainPreviewImage(row.ReplacementPreviewImage ?? row.PreviewImage);
-                RefreshSelectedTextureInfo();
             }
 
             TexturesGrid.Items.Refresh();
