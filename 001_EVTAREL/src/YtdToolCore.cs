@@ -770,14 +770,13 @@ public static class YtdToolCore
                 if (physicalPointer < PhysicalBase)
                     continue;
 
-                // A pointer past the physical block, such as fill bytes, is a false match.
-                if (physicalPointer - PhysicalBase >= (ulong)physicalData.Length)
-                    continue;
-
+                // Clamped, so a pointer far past the block, such as fill bytes, fails the range
+                // check below as a false match.
                 int physicalOffset =
-                    checked((int)(
+                    (int)Math.Min(
                         physicalPointer -
-                        PhysicalBase));
+                        PhysicalBase,
+                        int.MaxValue);
 
                 if (physicalOffset < 0 ||
                     physicalOffset >= physicalData.Length)
